@@ -69,7 +69,7 @@ public static class InstallJobHost
             // unknown kind silently does nothing.
             if (request.Kind == JobKind.RestoreBackup)
                 RestoreRunner.Run(request, status, Save);
-            else if (request.Kind == JobKind.InstallWindowsUpdate)
+            else if (request.Kind == JobKind.InstallUpdates)
                 WindowsUpdateInstaller.Run(request, status, Save);
             else if (request.Kind == JobKind.ChangeStartup)
                 StartupJob.Run(request, status, Save);

@@ -21,9 +21,10 @@ public sealed class InstallRequest
     public bool CreateRestorePoint { get; set; } = true;
     public bool RequireRestorePoint { get; set; } = true;
     /// <summary>
-    /// A struct-typed property, so it holds its default value when the JSON omits it.
+    /// Null when the JSON omits it, so the session keeps the system's proxy and a download is
+    /// tried once.
     /// </summary>
-    public Network.NetworkOptions Network { get; set; }
+    public Network.NetworkOptions? Network { get; set; }
     /// <summary>
     /// Turning System Protection on is opt-in, and it is only tried when a restore point is being
     /// created.

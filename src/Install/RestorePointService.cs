@@ -3,22 +3,6 @@ using JalroLia.Core.Backup;
 
 namespace JalroLia.Core.Install;
 
-/// <summary>What the restore point came to.</summary>
-public enum RestorePointOutcome
-{
-    /// <summary>A new one was just made.</summary>
-    Created,
-
-    /// <summary>Windows already has one (it only makes one per day), so that one is used as-is.</summary>
-    RecentOneExists,
-
-    /// <summary>Can't be made — see the status note.</summary>
-    Failed,
-}
-
-/// <summary>One restore point Windows has saved.</summary>
-public sealed record RestorePointInfo(int SequenceNumber, string Description, DateTime Created);
-
 /// <summary>
 /// Restore points the whole app can lean on: list them (for backups), turn System Protection
 /// on when it's off (a backup is pointless if Windows won't keep a restore point), and make

@@ -40,6 +40,6 @@ public sealed class StartupItem
     /// Entries from these sources affect every user, so changing them needs admin rights.
     /// </summary>
     public bool IsMachineWide => Source is StartupSource.RegistryMachine
-        or StartupSource.RegistryMachineWow64
+        or StartupSource.RegistryMachine32
         or StartupSource.FolderCommon;
 }

@@ -16,7 +16,7 @@ public static class StartupJob
 
         // The list is scanned again here so each change is matched against what exists now, not
         // what the requesting process saw.
-        var items = StartupScanner.List(elevated: false);
+        var items = StartupScanner.List(checkSignatures: false);
 
         foreach (var change in request.StartupChanges)
         {

@@ -333,7 +333,7 @@ public static class StartupScanner
         try
         {
             var (trusted, signer) = Authenticode.Check(item.FilePath);
-            item.Signature = trusted ? SignatureState.Trusted : SignatureState.Unsigned;
+            item.Signature = trusted ? SignatureState.Signed : SignatureState.NotSigned;
             item.Signer = signer;
 
             var v = FileVersionInfo.GetVersionInfo(item.FilePath);
