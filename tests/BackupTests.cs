@@ -50,10 +50,10 @@ public class BackupTests
         var reports = new Reports();
 
         var backup = await DriverBackupService.CreateAsync(win.Root,
-            [Driver("PRN\\1", printer), Driver("MACHINE\\1", "machine.inf"), Driver("GONE\\1", "oem7.inf"),
+            [Driver("PRN\\1", printer.ToUpperInvariant()), Driver("MACHINE\\1", "machine.inf"), Driver("GONE\\1", "oem7.inf"),
              Driver("PRN\\2", printer)], reports);
 
-        Assert.Equal(["oem1"], Directory.GetDirectories(backup.Path).Select(Path.GetFileName));
+        Assert.Equal(["OEM1"], Directory.GetDirectories(backup.Path).Select(Path.GetFileName));
         Assert.Equal(["PRN\\1", "PRN\\2"], backup.Manifest.Entries.Select(e => e.DeviceId));
         Assert.Equal(new BackupProgress(2, 2, ""), reports[^1]);
     }
