@@ -17,8 +17,8 @@ public static class Authenticode
     private const uint WTD_CHOICE_CATALOG = 2;
     private const uint WTD_STATEACTION_VERIFY = 1;
     private const uint WTD_STATEACTION_CLOSE = 2;
-    private const uint WTD_REVOCATION_CHECK_NONE = 0x10;
-    private const uint WTD_CACHE_ONLY_URL_RETRIEVAL = 0x1000;
+    private const uint WTD_REVOKE_WHOLECHAIN = 1;
+    private const uint WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT = 0x80;
 
     // INVALID_HANDLE_VALUE tells WinVerifyTrust there is no window to show UI on
     private static readonly nint NoUi = new(-1);
@@ -196,8 +196,10 @@ public static class Authenticode
             {
                 cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
                 dwUIChoice = WTD_UI_NONE,
+                // A revoked signing certificate, or one whose revocation can't be looked up, isn't trusted
+                fdwRevocationChecks = WTD_REVOKE_WHOLECHAIN,
                 dwStateAction = WTD_STATEACTION_VERIFY,
-                dwProvFlags = WTD_REVOCATION_CHECK_NONE | WTD_CACHE_ONLY_URL_RETRIEVAL,
+                dwProvFlags = WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT,
             };
 
             if (catalogFile is null)
