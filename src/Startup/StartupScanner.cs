@@ -218,8 +218,7 @@ public static class StartupScanner
     /// <summary>Logon-triggered tasks; time and event triggers are not autostart.</summary>
     private static void AddTasks(List<StartupItem> items)
     {
-        var service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")!)!;
-        dynamic scheduler = service;
+        dynamic scheduler = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")!)!;
         scheduler.Connect();
         AddTaskFolder(items, scheduler.GetFolder("\\"));
     }
@@ -286,8 +285,7 @@ public static class StartupScanner
 
     private static void ApplyTask(StartupItem item, StartupAction action)
     {
-        var service = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")!)!;
-        dynamic scheduler = service;
+        dynamic scheduler = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service")!)!;
         scheduler.Connect();
         // The task is looked up by its full path from the root, so EntryName must hold task.Path
         // and not the bare name.
