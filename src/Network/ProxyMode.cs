@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace JalroLia.Core.Network;
 
 /// <summary>How (or whether) JalroLia talks through a proxy.</summary>

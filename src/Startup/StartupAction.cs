@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace JalroLia.Core.Startup;
 
 /// <summary>What can be done to a startup entry.</summary>
